@@ -1,0 +1,2 @@
+// Stand-in for the notes server: see NotebookServerApp.cs.
+NotebookServer.NotebookServerApp.Build(args).Run();
