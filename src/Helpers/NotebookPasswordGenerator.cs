@@ -8,6 +8,7 @@ public static class NotebookPasswordGenerator
     private const string Lower = "abcdefghijklmnopqrstuvwxyz";
     private const string Digits = "0123456789";
     private const string Symbols = "!@#$%^&*-_=+?";
+    private const string All = Upper + Lower + Digits + Symbols;
 
     /// <summary>
     /// Draws from all four kinds of character until the password holds each of them, so the
@@ -20,10 +21,10 @@ public static class NotebookPasswordGenerator
         string password;
         do
         {
-            password = RandomNumberGenerator.GetString(Upper + Lower + Digits + Symbols, length);
+            password = RandomNumberGenerator.GetString(All, length);
         }
-        while (password.IndexOfAny(Upper.ToCharArray()) < 0 || password.IndexOfAny(Lower.ToCharArray()) < 0 ||
-               password.IndexOfAny(Digits.ToCharArray()) < 0 || password.IndexOfAny(Symbols.ToCharArray()) < 0);
+        while (!password.AsSpan().ContainsAny(Upper) || !password.AsSpan().ContainsAny(Lower) ||
+               !password.AsSpan().ContainsAny(Digits) || !password.AsSpan().ContainsAny(Symbols));
 
         return password;
     }
