@@ -174,7 +174,8 @@ public class NotebookClient : INotebookClient
         => EnsureUserRegisteredAndAuthenticatedAsync(appName, existingPassword).GetAwaiter().GetResult();
 
     /// <summary>
-    /// The login is tried first and registration runs only if it fails. Example: with no
+    /// The login is tried first and registration runs only if the server refuses it with a 4xx
+    /// status. A network or server error, or a cancellation, is thrown as it is. Example: with no
     /// existingPassword, a new 32-character password is generated, so an account that already
     /// exists with another password fails the login and then attempts to register again.
     /// </summary>
@@ -203,9 +204,9 @@ public class NotebookClient : INotebookClient
                 IsNewRegistration = false
             };
         }
-        catch
+        catch (NotebookException ex) when (ex.StatusCode is >= HttpStatusCode.BadRequest and < HttpStatusCode.InternalServerError)
         {
-            // 2. Login failed, register a new user
+            // 2. Login refused, register a new user
             AuthResponse registerResponse = await RegisterAsync(username, passwordToTry, cancellationToken);
             return new NotebookCredentials
             {
@@ -658,8 +659,11 @@ public class NotebookClient : INotebookClient
                 }
                 
                 // If retry failed, throw meaningful NotebookException
-                string errorContentRetry = await retriedResponse.Content.ReadAsStringAsync(cancellationToken);
-                throw new NotebookException($"Request {endpoint} failed after auto-reauthentication attempt", retriedResponse.StatusCode, errorContentRetry);
+                using (retriedResponse)
+                {
+                    string errorContentRetry = await retriedResponse.Content.ReadAsStringAsync(cancellationToken);
+                    throw new NotebookException($"Request {endpoint} failed after auto-reauthentication attempt", retriedResponse.StatusCode, errorContentRetry);
+                }
             }
             catch (NotebookException)
             {
@@ -672,8 +676,11 @@ public class NotebookClient : INotebookClient
         }
 
         // 4. Throw standard exception if request failed and no retry occurred
-        string errorContent = await response.Content.ReadAsStringAsync(cancellationToken);
-        throw new NotebookException($"Request {endpoint} failed", response.StatusCode, errorContent);
+        using (response)
+        {
+            string errorContent = await response.Content.ReadAsStringAsync(cancellationToken);
+            throw new NotebookException($"Request {endpoint} failed", response.StatusCode, errorContent);
+        }
     }
 
     /// <summary>
